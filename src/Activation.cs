@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+
+namespace Ixdalin.Licensing.Server
+{
+    /// <summary>
+    /// Represents the activation file.
+    /// </summary>
+    public class Activation: IActivation
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="Activation"/> class.
+        /// </summary>
+        /// <param name="path">The path.</param>
+        public Activation(String path)
+        {
+            // Starts dirty so the first read of Bytes loads from disk.
+            dirty = true;
+            activationDir = path;
+        }
+
+        readonly String activationDir;
+
+        /// <summary>
+        /// Invalidates this instance.
+        /// </summary>
+        internal void Invalidate()
+        {
+            dirty = true;
+        }
+
+        /// <summary>
+        /// Gets the bytes.
+        /// </summary>
+        /// <value>The bytes.</value>
+        public byte[] Bytes
+        {
+            get
+            {
+                if (dirty)
+                {
+                    // Loaded lazily and cached until Invalidate is called; later file changes are
+                    // not seen before that.
+                    activation = LoadBytes();
+                    dirty = false;
+                }
+
+                return activation;
+            }
+        }
+
+        private byte[] LoadBytes()
+        {
+            byte[] bytes = null;
+            // The order of the returned names is not defined, so "first" can differ between calls.
+            String[] filesOrdered = 
+                Directory.GetFiles(activationDir, "*");
+
+            if (filesOrdered != null && filesOrdered.Length > 0 && filesOrdered[0] != null)
+            {
+                using (FileStream stream = new FileStream(filesOrdered[0], FileMode.Open, FileAccess.Read))
+                {
+                    stream.Position = 0;
+                    bytes = new byte[stream.Length];
+                    stream.Read(bytes, 0, bytes.Length);
+                }
+            }
+
+            // Null when the folder holds no files.
+            return bytes;
+        }
+
+        byte[] activation;
+        bool dirty;
+    }
+
+}

@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using System.IO;
+using System.Linq;
+
+namespace Ixdalin.Licensing.LicenseBundleInfo
+{
+	public class BundleInfo : IBundleInfo
+	{
+		private XmlDocument mXmlDoc;
+		private readonly Dictionary<string, long> mDictionary;
+		private static readonly DummyBundleInfo sDummyInfo = new DummyBundleInfo();
+
+		public string ApplicationTag
+		{
+			get;
+			set;
+		}
+
+		public const string BUNDLEINFO_FILENAME = "BundleInfo.xml";
+
+		public BundleInfo(string basePath, string applicationTag)
+		{
+			this.ApplicationTag = applicationTag;
+			this.mDictionary = new Dictionary<string, long>(10);
+			LoadFromFile(basePath);
+		}
+
+		public BundleInfo(Dictionary<string, long> dom)
+		{
+			this.mDictionary = dom;
+		}
+
+		private void LoadFromFile(string o)
+		{
+			mXmlDoc = new XmlDocument();
+			// Clearing the resolver keeps Load from fetching any external DTD or entity the file
+			// refers to.
+			mXmlDoc.XmlResolver = null;
+			try
+			{
+				mXmlDoc.Load(o);						
+				// These checks only ask whether each element exists somewhere in the document, not
+				// whether they are nested in this order.
+				if (!HasElement(("BundleInfo"))) return;
+				if (!HasElement((ApplicationTag))) return;
+				if (!HasElement(("Bundle"))) return;
+
+				// License elements are collected from the whole document, not only from under
+				// Bundle.
+				var xmlNodes = (XmlNodeList)mXmlDoc.GetElementsByTagName(("License"));
+				if (xmlNodes == null || xmlNodes.Count == 0) return;
+				foreach (XmlNode xmlNode in xmlNodes)
+				{
+					XmlAttribute idValue = null, cardValue = null;
+					string id;
+					long cardinality;
+
+					cardValue = (XmlAttribute)xmlNode.Attributes[("Cardinality")];
+					// An entry with a missing or non-numeric Cardinality is skipped, as is one
+					// without an ID below. A repeated ID keeps the last value read.
+					if (!long.TryParse(cardValue?.Value, out cardinality)) continue;
+
+					idValue = (XmlAttribute)xmlNode.Attributes[("ID")];
+					if ((idValue) == null) continue;
+					id = (string)idValue.Value;
+
+					mDictionary[id] = cardinality;
+				}
+			}
+			catch (XmlException)
+			{
+			}
+		}
+
+		public void Store(string basePath)
+		{
+			string o = Path.Combine(basePath, (BUNDLEINFO_FILENAME));
+
+			mXmlDoc = new XmlDocument();
+			try
+			{
+				XmlElement xmlRoot = (XmlElement)mXmlDoc.CreateElement(("BundleInfo"));
+				XmlElement appTag, root;
+				XmlComment comment;
+
+				xmlRoot.SetAttribute(("Version"), ("1.0"));
+				// ApplicationTag becomes an element name, so it must be a valid XML name.
+				// Otherwise CreateElement throws an XmlException, it is swallowed, and nothing is
+				// saved.
+				appTag = (XmlElement)mXmlDoc.CreateElement((this.ApplicationTag));
+				root = (XmlElement)mXmlDoc.CreateElement(("Bundle"));
+				comment = (XmlComment)mXmlDoc.CreateComment(("This file should not be edited by hand!"));
+
+				xmlRoot.AppendChild(appTag);
+				appTag.AppendChild(root);
+				root.AppendChild(comment);
+				StoreAdditionalXmlNode(root);
+				mXmlDoc.AppendChild(xmlRoot);
+
+				mXmlDoc.Save(o);
+			}
+			catch (XmlException)
+			{}
+		}
+
+		private void StoreAdditionalXmlNode(XmlElement o)
+		{
+			XmlElement licenseElement;
+			foreach (KeyValuePair<string, long> item in this.mDictionary)
+			{
+				licenseElement = (XmlElement)mXmlDoc.CreateElement(("License"));
+				licenseElement.SetAttribute(("ID"), item.Key);
+				licenseElement.SetAttribute(("Cardinality"), item.Value.ToString());
+				o.AppendChild(licenseElement);
+			}
+		}
+
+        private bool HasElement(string o)
+        {
+            var elements = (XmlNodeList)mXmlDoc.GetElementsByTagName(o);
+            return elements != null && elements.Count > 0;
+        }
+
+		/// <summary>
+		/// Returns -1 for an unknown ID, so a caller can tell it apart from a stored zero.
+		/// </summary>
+		public long GetCardinality(string id)
+		{
+			long cardinality;
+			if (this.mDictionary.TryGetValue(id, out cardinality)) return cardinality;
+			else return -1;
+		}
+
+        public void DeleteLicenseFromBundle(string licenseId)
+        {
+            if (!string.IsNullOrEmpty(mXmlDoc.BaseURI))
+            {
+                this.mDictionary.Remove(licenseId);
+                var xmlfilepath = mXmlDoc.BaseURI.Replace(BUNDLEINFO_FILENAME, "");
+                this.Store(xmlfilepath.Replace("file:///", ""));
+            }
+        }
+
+        /// <summary>
+        /// This returns a copy, so a caller may change the dictionary while iterating the result.
+        /// </summary>
+        public IEnumerable<KeyValuePair<string, long>> GetBundleInfoList()
+        {
+            List<KeyValuePair<string, long>> list = new List<KeyValuePair<string, long>>(this.mDictionary.Count);
+            foreach (KeyValuePair<string, long> pair in this.mDictionary)
+            {
+                list.Add(pair);
+            }
+            return list;
+        }
+
+		public static IBundleInfo DummyInfo => sDummyInfo;
+
+		/// <summary>
+		/// This variant grants one unit for any ID and lists no entries.
+		/// </summary>
+		private class DummyBundleInfo : IBundleInfo
+		{
+			public string ApplicationTag
+			{
+				get;
+				set;
+			}
+
+			public long GetCardinality(string id)
+			{
+				return 1;
+			}
+
+			public IEnumerable<KeyValuePair<string, long>> GetBundleInfoList()
+			{
+				return new List<KeyValuePair<string, long>>();
+			}
+		}
+	}
+}
