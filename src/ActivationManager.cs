@@ -361,7 +361,7 @@ namespace Ixdalin.Licensing.Server
 
                 var availableLicenses = s.GetLicenseStatus();
 
-                foreach (var license in availableLicenses)
+                foreach (LicenseStatus license in availableLicenses)
                 {
                     licenseStatus.Add(license);
                 }

@@ -14,6 +14,9 @@ namespace Ixdalin.Licensing.Server
         private partial class BundleFactoryException : System.ApplicationException
         //============================================
         {
+            internal BundleFactoryException(string message) : base(message)
+            {
+            }
         } 
 
         private class DummyBundleLoader : BundleFactory.BundleLoader

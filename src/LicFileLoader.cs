@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
+using Ixdalin.Licensing.LicenseBundleInfo;
 
 namespace Ixdalin.Licensing.Server
 {
@@ -36,6 +37,7 @@ namespace Ixdalin.Licensing.Server
 		}
 		internal static readonly string licFileName = @"license.lfd";
 		internal static readonly string actiFileName = @"license.activation.info";
+		internal static readonly string bundleFileName = BundleInfo.BUNDLEINFO_FILENAME;
 
 		internal string GetBasePath()
 		{

@@ -22,7 +22,7 @@ namespace Ixdalin.Licensing.Server
 
         internal static string host;
 
-        private static TokenProvider instance;
+        private static TokenProvider instance = new TokenProvider();
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
