@@ -52,9 +52,9 @@ namespace Ixdalin.Licensing.Server
         private byte[] LoadBytes()
         {
             byte[] bytes = null;
-            // The order of the returned names is not defined, so "first" can differ between calls.
+            // Only the activation file is read; the folder also holds the bundle info file.
             String[] filesOrdered = 
-                Directory.GetFiles(activationDir, "*");
+                Directory.GetFiles(activationDir, LicFileLoader.actiFileName);
 
             if (filesOrdered != null && filesOrdered.Length > 0 && filesOrdered[0] != null)
             {
@@ -66,7 +66,7 @@ namespace Ixdalin.Licensing.Server
                 }
             }
 
-            // Null when the folder holds no files.
+            // Null when the folder holds no activation file.
             return bytes;
         }
 

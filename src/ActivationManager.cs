@@ -327,9 +327,7 @@ namespace Ixdalin.Licensing.Server
         /// </summary>
         private bool IsGuidFolder(string location)
         {
-            // Only the backslash is treated as a separator, so paths using forward slashes are
-            // checked whole.
-            var separatorIndex = location.LastIndexOf('\\');
+            var separatorIndex = location.LastIndexOf(Path.DirectorySeparatorChar);
             if (separatorIndex >= 0)
                 location = location.Substring(separatorIndex + 1);
 

@@ -43,12 +43,12 @@ namespace Ixdalin.Licensing.Server
             //============================================
             {
                 // Only the top folder is searched, not subfolders.
-                string[] array = Directory.GetFiles(path, "bundleinfo.bundle.lic");
+                string[] array = Directory.GetFiles(path, LicFileLoader.bundleFileName);
                 if (array == null || array.Length == 0)
                 {
                     throw new BundleFactory.BundleFactoryException("No bundle definition found");
                 }
-                BundleInfo result = new BundleInfo(Path.Combine(path, "bundleinfo.bundle.lic"), applicationTag);
+                BundleInfo result = new BundleInfo(Path.Combine(path, LicFileLoader.bundleFileName), applicationTag);
                 return result;
             }
 
@@ -79,7 +79,7 @@ namespace Ixdalin.Licensing.Server
         //============================================
         {
             LicenseBundle result = null;
-            string[] array = Directory.GetFiles(path, "bundleinfo.bundle.lic");
+            string[] array = Directory.GetFiles(path, LicFileLoader.bundleFileName);
             BundleFactory.BundleLoader loader;
             if (array != null && array.Length != 0)
             {

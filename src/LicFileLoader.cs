@@ -109,7 +109,7 @@ namespace Ixdalin.Licensing.Server
 						if (li.LicType != LicenseType.FEATURELICENSE)
 							continue;
 						//you can only activate Feature-License for a Domain in one file
-						int idx = li.PathName.LastIndexOf ('\\');
+						int idx = li.PathName.LastIndexOf (Path.DirectorySeparatorChar);
 						String dom = li.PathName.Substring (idx + 1);
 						// A second file activating the same feature domain throws, which aborts
 						// the rest of this Load because only XmlException is caught here.
@@ -127,7 +127,7 @@ namespace Ixdalin.Licensing.Server
 						if(ui_lb.ActivationValue < 0 && li.LicType == LicenseType.FEATURELICENSE)
 						{
 							//you can only activate Feature-License for a Domain in one file
-							int idx = li.PathName.LastIndexOf('\\');
+							int idx = li.PathName.LastIndexOf(Path.DirectorySeparatorChar);
 							String dom = li.PathName.Substring(idx+1);
 							ActivatedLicenses.Add(dom,ui_lb.ActivationValue);
 						}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Ixdalin.Licensing.LicenseBundleInfo;
 using Ixdalin.Licensing.LicenseBundleProperties;
 using Ixdalin.Licensing.Server;
 using Xunit;
@@ -90,6 +91,35 @@ namespace Ixdalin.Licensing.Tests
             }
         }
 
+        [Fact]
+        public void DeactivateRemovesTheLicenceFromItsBundleAndSkipsOtherFolders()
+        {
+            using (var dir = new TempDir())
+            {
+                var bundle = Path.Combine(dir.Path, Guid.NewGuid().ToString());
+                var notABundle = Path.Combine(dir.Path, "PID");
+                foreach (var folder in new[] { bundle, notABundle })
+                {
+                    dir.Write(Path.Combine(folder, "A", "license.lfd"), "unreadable");
+                    dir.Write(Path.Combine(folder, "B", "license.lfd"), "unreadable");
+                    new BundleInfo(new Dictionary<string, long> { { "A", 1 }, { "B", 3 } }) { ApplicationTag = Tag }
+                        .Store(folder);
+                }
+
+                Manager(dir.Path).DeactivateLicense("A");
+
+                var info = new BundleInfo(Path.Combine(bundle, BundleInfo.BUNDLEINFO_FILENAME), Tag);
+                Assert.False(Directory.Exists(Path.Combine(bundle, "A")));
+                Assert.True(Directory.Exists(Path.Combine(bundle, "B")));
+                Assert.Equal(new[] { new KeyValuePair<string, long>("B", 3) }, info.GetBundleInfoList());
+                Assert.True(Directory.Exists(Path.Combine(notABundle, "A")));
+                Assert.Equal("repositoryPathNotSet",
+                    Assert.Throws<Exception>(() => Manager(null).DeactivateLicense("A")).Message);
+                Assert.Equal("licenseSourceNotSet",
+                    Assert.Throws<Exception>(() => Manager(dir.Path, "").DeactivateLicense("A")).Message);
+            }
+        }
+
         [Theory]
         [InlineData(null, "PID", Tag, "Please initialize the SupportedFeatureService instance's Repository, LicenseSource or ApplicationTag settings first.")]
         [InlineData("repo", null, Tag, "Either initialize Repository or LicenseSource field instead of both.")]
@@ -109,7 +139,7 @@ namespace Ixdalin.Licensing.Tests
                 var bundle = Path.Combine(dir.Path, Guid.NewGuid().ToString());
                 dir.Write(Path.Combine(bundle, "A", "license.lfd"), "unreadable");
                 dir.Write(Path.Combine(bundle, "license.activation.info"), "key");
-                new LicenseBundleInfo.BundleInfo(new Dictionary<string, long> { { "A", 1 } }) { ApplicationTag = Tag }
+                new BundleInfo(new Dictionary<string, long> { { "A", 1 } }) { ApplicationTag = Tag }
                     .Store(bundle);
                 SupportedFeatureServiceTests.Load(new ActivationInfo[0],
                     (SupportedFeatureServiceTests.Licence(("Old", "bool", "true")), 1));

@@ -18,7 +18,7 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 			set;
 		}
 
-		public const string BUNDLEINFO_FILENAME = "BundleInfo.xml";
+		public const string BUNDLEINFO_FILENAME = "bundleinfo.bundle.lic";
 
 		public BundleInfo(string basePath, string applicationTag)
 		{
@@ -44,7 +44,7 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 				// These checks only ask whether each element exists somewhere in the document, not
 				// whether they are nested in this order.
 				if (!HasElement(("BundleInfo"))) return;
-				if (!HasElement((ApplicationTag))) return;
+				if (!HasElement((XmlConvert.EncodeLocalName(ApplicationTag)))) return;
 				if (!HasElement(("Bundle"))) return;
 
 				// License elements are collected from the whole document, not only from under
@@ -86,10 +86,9 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 				XmlComment comment;
 
 				xmlRoot.SetAttribute(("Version"), ("1.0"));
-				// ApplicationTag becomes an element name, so it must be a valid XML name.
-				// Otherwise CreateElement throws an XmlException, it is swallowed, and nothing is
-				// saved.
-				appTag = (XmlElement)mXmlDoc.CreateElement((this.ApplicationTag));
+				// ApplicationTag becomes an element name; tags such as "5000_12345678" are no XML
+				// names, so the tag is encoded as one.
+				appTag = (XmlElement)mXmlDoc.CreateElement((XmlConvert.EncodeLocalName(this.ApplicationTag)));
 				root = (XmlElement)mXmlDoc.CreateElement(("Bundle"));
 				comment = (XmlComment)mXmlDoc.CreateComment(("This file should not be edited by hand!"));
 
@@ -138,8 +137,8 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
             if (!string.IsNullOrEmpty(mXmlDoc.BaseURI))
             {
                 this.mDictionary.Remove(licenseId);
-                var xmlfilepath = mXmlDoc.BaseURI.Replace(BUNDLEINFO_FILENAME, "");
-                this.Store(xmlfilepath.Replace("file:///", ""));
+                var xmlfilepath = new Uri(mXmlDoc.BaseURI).LocalPath.Replace(BUNDLEINFO_FILENAME, "");
+                this.Store(xmlfilepath);
             }
         }
 
