@@ -141,8 +141,8 @@ namespace Ixdalin.Licensing.Server
                 else
                 {
                     licenseDefinition = new LicenseDefinition(array[0]);
-                    // The cache never evicts; a license file changed on disk keeps its first
-                    // parsed definition for the process lifetime.
+                    // The cache is emptied only by SupportedFeatureService.LoadLicenseFiles; until
+                    // then a license file changed on disk keeps its first parsed definition.
                     BundleFactory.FullPathLicFiles2ValidityCache[array[0]] = licenseDefinition;
                 }
                 return licenseDefinition;

@@ -107,7 +107,8 @@ namespace Ixdalin.Licensing.Server
                 bool isNotEmpty = LicFileLoader.Instance.LicFilePath2ValidityCache.Count > 0;
                 if (isNotEmpty)
                 {
-                    LicFileLoader.Instance.LicFilePath2ValidityCache.Clear();
+                    // The loader's property hands out a copy, so the factory's own cache is cleared.
+                    BundleFactory.FullPathLicFiles2ValidityCache.Clear();
                     LicFileLoader.Instance.ActivatedLicenses.Clear();
                 }
 

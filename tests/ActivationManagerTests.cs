@@ -148,6 +148,12 @@ namespace Ixdalin.Licensing.Tests
 
                 Assert.Empty(licenses);
                 Assert.Empty(SupportedFeatureService.Instance.GetLicensedFeatures());
+                // A reload reads each licence file again instead of keeping its first definition.
+                var licence = Path.Combine(bundle, "A", "license.lfd");
+                var first = BundleFactory.FullPathLicFiles2ValidityCache[licence];
+                Assert.NotNull(first);
+                Assert.Empty(Manager(dir.Path).PendingValidateActivatedLicenses);
+                Assert.NotSame(first, BundleFactory.FullPathLicFiles2ValidityCache[licence]);
             }
         }
     }
