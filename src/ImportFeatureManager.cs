@@ -94,12 +94,12 @@ namespace Ixdalin.Licensing.Server
 
             LicFileLoader lic = LicFileLoader.Instance;
 
-            // A null path means the cache folder could not be created; the import then returns
-            // without writing or reloading.
-            string path = FileSystemHelper.CreateLicDir(LicenseSource, false);
+            // The source folder lies under the base path that Load reads. A null path means it
+            // already exists; the import then fails without writing or reloading.
+            string path = FileSystemHelper.CreateLicDir(Path.Combine(lic.GetBasePath(), LicenseSource), false);
             if (path == null)
             {
-                return;
+                throw new Exception("Couldn't store new license.");
             }
             path = Path.Combine(path, LicFileLoader.licFileName);
 

@@ -24,17 +24,32 @@ namespace Ixdalin.Licensing.Tests
                 Assert.NotNull(LicFileLoader.Instance.ActivatedLicenses);
                 Assert.NotSame(loadedBefore, LicFileLoader.Instance.ActivatedLicenses);
             }
+
+            // A source given as a name lies under the base path that the reload reads.
+            var name = Guid.NewGuid().ToString("N");
+            var imported = Path.Combine(LicFileLoader.Instance.GetBasePath(), name);
+            ImportFeatureManager.Instance.LicenseSource = name;
+            try
+            {
+                ImportFeatureManager.Instance.Import(LicenceBytes);
+                Assert.Equal(LicenceBytes, File.ReadAllBytes(Path.Combine(imported, "license.lfd")));
+            }
+            finally
+            {
+                if (Directory.Exists(imported)) Directory.Delete(imported, true);
+            }
         }
 
         [Fact]
-        public void ImportLeavesAnExistingSourceFolderAlone()
+        public void ImportIntoAnExistingSourceFolderFailsAndLeavesItAlone()
         {
             using (var dir = new TempDir())
             {
                 ImportFeatureManager.Instance.LicenseSource = dir.Path;
 
-                ImportFeatureManager.Instance.Import(LicenceBytes);
+                var ex = Assert.Throws<Exception>(() => ImportFeatureManager.Instance.Import(LicenceBytes));
 
+                Assert.Equal("Couldn't store new license.", ex.Message);
                 Assert.Empty(Directory.GetFileSystemEntries(dir.Path));
             }
         }
