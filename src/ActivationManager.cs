@@ -157,7 +157,9 @@ namespace Ixdalin.Licensing.Server
             FileSystemHelper.WriteOutputFile(activisPath, activationKey);
 
             // The repository is reloaded only after the bundle file and activation file are both
-            // written, so the loader sees a complete bundle.
+            // written, so the loader sees a complete bundle. The loader reads the bundle info
+            // under this manager's application tag.
+            LicFileLoader.Instance.ApplicationTag = ApplicationTag;
             LicFileLoader.Instance.Load(RepositoryPath);
 
             return true;
