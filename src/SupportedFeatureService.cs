@@ -104,10 +104,11 @@ namespace Ixdalin.Licensing.Server
             {
                 // Cached validity results and activated licences from the last load are cleared
                 // first so the next Load judges each file again.
-                bool isNotEmpty = LicFileLoader.Instance.LicFilePath2ValidityCache.Count > 0;
+                // The loader's LicFilePath2ValidityCache hands out a copy, so the factory's own
+                // cache is read and cleared.
+                bool isNotEmpty = BundleFactory.FullPathLicFiles2ValidityCache.Count > 0;
                 if (isNotEmpty)
                 {
-                    // The loader's property hands out a copy, so the factory's own cache is cleared.
                     BundleFactory.FullPathLicFiles2ValidityCache.Clear();
                     LicFileLoader.Instance.ActivatedLicenses.Clear();
                 }
