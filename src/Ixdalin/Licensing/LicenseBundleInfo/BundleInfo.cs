@@ -27,12 +27,12 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 			LoadFromFile(basePath);
 		}
 
-		public BundleInfo(Dictionary<string, long> dom)
+		public BundleInfo(Dictionary<string, long> cardinalities)
 		{
-			this.mDictionary = dom;
+			this.mDictionary = cardinalities;
 		}
 
-		private void LoadFromFile(string o)
+		private void LoadFromFile(string filePath)
 		{
 			mXmlDoc = new XmlDocument();
 			// Clearing the resolver keeps Load from fetching any external DTD or entity the file
@@ -40,16 +40,16 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 			mXmlDoc.XmlResolver = null;
 			try
 			{
-				mXmlDoc.Load(o);						
+				mXmlDoc.Load(filePath);						
 				// These checks only ask whether each element exists somewhere in the document, not
 				// whether they are nested in this order.
-				if (!HasElement(("BundleInfo"))) return;
-				if (!HasElement((XmlConvert.EncodeLocalName(ApplicationTag)))) return;
-				if (!HasElement(("Bundle"))) return;
+				if (!HasElement("BundleInfo")) return;
+				if (!HasElement(XmlConvert.EncodeLocalName(ApplicationTag))) return;
+				if (!HasElement("Bundle")) return;
 
 				// License elements are collected from the whole document, not only from under
 				// Bundle.
-				var xmlNodes = (XmlNodeList)mXmlDoc.GetElementsByTagName(("License"));
+				var xmlNodes = mXmlDoc.GetElementsByTagName("License");
 				if (xmlNodes == null || xmlNodes.Count == 0) return;
 				foreach (XmlNode xmlNode in xmlNodes)
 				{
@@ -57,14 +57,14 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 					string id;
 					long cardinality;
 
-					cardValue = (XmlAttribute)xmlNode.Attributes[("Cardinality")];
+					cardValue = xmlNode.Attributes["Cardinality"];
 					// An entry with a missing or non-numeric Cardinality is skipped, as is one
 					// without an ID below. A repeated ID keeps the last value read.
 					if (!long.TryParse(cardValue?.Value, out cardinality)) continue;
 
-					idValue = (XmlAttribute)xmlNode.Attributes[("ID")];
-					if ((idValue) == null) continue;
-					id = (string)idValue.Value;
+					idValue = xmlNode.Attributes["ID"];
+					if (idValue == null) continue;
+					id = idValue.Value;
 
 					mDictionary[id] = cardinality;
 				}
@@ -76,49 +76,49 @@ namespace Ixdalin.Licensing.LicenseBundleInfo
 
 		public void Store(string basePath)
 		{
-			string o = Path.Combine(basePath, (BUNDLEINFO_FILENAME));
+			string filePath = Path.Combine(basePath, BUNDLEINFO_FILENAME);
 
 			mXmlDoc = new XmlDocument();
 			try
 			{
-				XmlElement xmlRoot = (XmlElement)mXmlDoc.CreateElement(("BundleInfo"));
-				XmlElement appTag, root;
+				XmlElement xmlRoot = mXmlDoc.CreateElement("BundleInfo");
+				XmlElement appTag, bundle;
 				XmlComment comment;
 
-				xmlRoot.SetAttribute(("Version"), ("1.0"));
+				xmlRoot.SetAttribute("Version", "1.0");
 				// ApplicationTag becomes an element name; tags such as "5000_12345678" are no XML
 				// names, so the tag is encoded as one.
-				appTag = (XmlElement)mXmlDoc.CreateElement((XmlConvert.EncodeLocalName(this.ApplicationTag)));
-				root = (XmlElement)mXmlDoc.CreateElement(("Bundle"));
-				comment = (XmlComment)mXmlDoc.CreateComment(("This file should not be edited by hand!"));
+				appTag = mXmlDoc.CreateElement(XmlConvert.EncodeLocalName(this.ApplicationTag));
+				bundle = mXmlDoc.CreateElement("Bundle");
+				comment = mXmlDoc.CreateComment("This file should not be edited by hand!");
 
 				xmlRoot.AppendChild(appTag);
-				appTag.AppendChild(root);
-				root.AppendChild(comment);
-				StoreAdditionalXmlNode(root);
+				appTag.AppendChild(bundle);
+				bundle.AppendChild(comment);
+				StoreAdditionalXmlNode(bundle);
 				mXmlDoc.AppendChild(xmlRoot);
 
-				mXmlDoc.Save(o);
+				mXmlDoc.Save(filePath);
 			}
 			catch (XmlException)
 			{}
 		}
 
-		private void StoreAdditionalXmlNode(XmlElement o)
+		private void StoreAdditionalXmlNode(XmlElement bundle)
 		{
 			XmlElement licenseElement;
 			foreach (KeyValuePair<string, long> item in this.mDictionary)
 			{
-				licenseElement = (XmlElement)mXmlDoc.CreateElement(("License"));
-				licenseElement.SetAttribute(("ID"), item.Key);
-				licenseElement.SetAttribute(("Cardinality"), item.Value.ToString());
-				o.AppendChild(licenseElement);
+				licenseElement = mXmlDoc.CreateElement("License");
+				licenseElement.SetAttribute("ID", item.Key);
+				licenseElement.SetAttribute("Cardinality", item.Value.ToString());
+				bundle.AppendChild(licenseElement);
 			}
 		}
 
-        private bool HasElement(string o)
+        private bool HasElement(string tagName)
         {
-            var elements = (XmlNodeList)mXmlDoc.GetElementsByTagName(o);
+            var elements = mXmlDoc.GetElementsByTagName(tagName);
             return elements != null && elements.Count > 0;
         }
 
