@@ -12,30 +12,28 @@ namespace Ixdalin.Licensing.Server
 			{
 				throw new LicFilesImportException(LicFilesImportException.ExceptionState.ArgumentIsNullState);
 			}
-			string text = basePath;
+			string dirPath = basePath;
 			// With a GUID suffix the folder is created under basePath; without one basePath itself
 			// is created.
 			if (bAppendGUID)
 			{
-				Guid guid = Guid.NewGuid();
-				text = Path.Combine(basePath, guid.ToString());
+				dirPath = Path.Combine(basePath, Guid.NewGuid().ToString());
 			}
 			// An existing folder returns null rather than the path, so callers must check for
 			// null.
-			bool flag = Directory.Exists(text);
-			if (flag)
+			if (Directory.Exists(dirPath))
 			{
 				return null;
 			}
 			try
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(dirPath);
 			}
 			catch (Exception)
 			{
 				throw new LicFilesImportException(LicFilesImportException.ExceptionState.CanNotCreateDirectoryState);
 			}
-			return text;
+			return dirPath;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -51,12 +49,12 @@ namespace Ixdalin.Licensing.Server
 			}
 			// The last path segment names the copy; a trailing separator makes it empty, so the
 			// file would land directly in the parent.
-			string[] array = srcDirPath.Split(new char[]
+			string[] segments = srcDirPath.Split(new char[]
 			{
 				Path.DirectorySeparatorChar
 			});
-			string text2 = array[array.Length - 1];
-			string path = Path.Combine(parentDirPathForDestination, text2);
+			string dirName = segments[segments.Length - 1];
+			string path = Path.Combine(parentDirPathForDestination, dirName);
 			Directory.CreateDirectory(path);
 			// Only the licence file is copied; File.Copy throws if it already exists at the
 			// destination.
@@ -66,22 +64,18 @@ namespace Ixdalin.Licensing.Server
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void WriteOutputFile(string fileName, byte[] data)
 		{
-			FileStream fileStream = null;
-			BinaryWriter binaryWriter = null;
 			// Deleting first lets CreateNew succeed, which would otherwise throw on an existing
 			// file.
-			bool flag = File.Exists(fileName);
-			if (flag)
+			if (File.Exists(fileName))
 			{
 				File.Delete(fileName);
 			}
-			fileStream = new FileStream(fileName, System.IO.FileMode.CreateNew);
-			binaryWriter = new BinaryWriter(fileStream);
+			FileStream fileStream = new FileStream(fileName, System.IO.FileMode.CreateNew);
+			BinaryWriter binaryWriter = new BinaryWriter(fileStream);
 			// A null data array throws here, after the file has been created.
 			for (int i = 0; i < data.Length; i++)
 			{
-				byte val = data[i];
-				binaryWriter.Write(val);
+				binaryWriter.Write(data[i]);
 			}
 			binaryWriter.Close();
 			fileStream.Close();
