@@ -43,13 +43,12 @@ namespace Ixdalin.Licensing.Server
             //============================================
             {
                 // Only the top folder is searched, not subfolders.
-                string[] array = Directory.GetFiles(path, LicFileLoader.bundleFileName);
-                if (array == null || array.Length == 0)
+                string[] bundleFiles = Directory.GetFiles(path, LicFileLoader.bundleFileName);
+                if (bundleFiles == null || bundleFiles.Length == 0)
                 {
                     throw new BundleFactory.BundleFactoryException("No bundle definition found");
                 }
-                BundleInfo result = new BundleInfo(Path.Combine(path, LicFileLoader.bundleFileName), applicationTag);
-                return result;
+                return new BundleInfo(Path.Combine(path, LicFileLoader.bundleFileName), applicationTag);
             }
 
             protected override void AddLicenseDefinitions(LicenseBundle bundle, string path)
@@ -57,14 +56,13 @@ namespace Ixdalin.Licensing.Server
             {
                 // Every subfolder must hold a license file; one without it makes
                 // LoadLicenseDefinition throw and aborts the whole bundle.
-                string[] array = Directory.GetDirectories(path);
-                if (array == null || array.Length == 0)
+                string[] licenseDirs = Directory.GetDirectories(path);
+                if (licenseDirs == null || licenseDirs.Length == 0)
                 {
                     throw new BundleFactory.BundleFactoryException("No license directory found");
                 }
-                for (int i = 0; i < array.Length; i++)
+                foreach (string directory in licenseDirs)
                 {
-                    string directory = array[i];
                     LicenseDefinition defNew = BundleLoader.LoadLicenseDefinition(directory);
                     bundle.AddLicenseDefinition(defNew);
                 }
@@ -78,10 +76,9 @@ namespace Ixdalin.Licensing.Server
         internal static LicenseBundle Create(string path, string applicationTag)
         //============================================
         {
-            LicenseBundle result = null;
-            string[] array = Directory.GetFiles(path, LicFileLoader.bundleFileName);
+            string[] bundleFiles = Directory.GetFiles(path, LicFileLoader.bundleFileName);
             BundleFactory.BundleLoader loader;
-            if (array != null && array.Length != 0)
+            if (bundleFiles != null && bundleFiles.Length != 0)
             {
                 loader = BundleFactory.fileLoader;
             }
@@ -91,8 +88,7 @@ namespace Ixdalin.Licensing.Server
                 // scanning subfolders.
                 loader = BundleFactory.dummyLoader;
             }
-            result = loader.CreateBundle(path, applicationTag);
-            return result;
+            return loader.CreateBundle(path, applicationTag);
         }
 
         private abstract class BundleLoader
@@ -116,16 +112,13 @@ namespace Ixdalin.Licensing.Server
                 return licenseBundle;
             }
 
-            /// <summary>
-            /// Takes object and casts to string; a non-string argument throws InvalidCastException.
-            /// </summary>
-            protected static LicenseDefinition LoadLicenseDefinition(object directory)
+            protected static LicenseDefinition LoadLicenseDefinition(string directory)
             //============================================
             {
-                string[] array = Directory.GetFiles((string)directory, LicFileLoader.licFileName);
+                string[] licFiles = Directory.GetFiles(directory, LicFileLoader.licFileName);
                 // When several files match, only the first returned is used, and GetFiles order is
                 // not guaranteed.
-                if (array == null || array.Length == 0 || array[0] == null)
+                if (licFiles == null || licFiles.Length == 0 || licFiles[0] == null)
                 {
                     // The message names license_file.lic, but the search pattern is
                     // LicFileLoader.licFileName, so the two can differ.
@@ -134,16 +127,16 @@ namespace Ixdalin.Licensing.Server
                 LicenseDefinition licenseDefinition;
                 // Cache key is the full path of the first matching file, so a folder reached by
                 // two different path strings is parsed twice.
-                if (BundleFactory.FullPathLicFiles2ValidityCache.ContainsKey(array[0]))
+                if (BundleFactory.FullPathLicFiles2ValidityCache.ContainsKey(licFiles[0]))
                 {
-                    licenseDefinition = (LicenseDefinition)(BundleFactory.FullPathLicFiles2ValidityCache[array[0]]);
+                    licenseDefinition = (LicenseDefinition)BundleFactory.FullPathLicFiles2ValidityCache[licFiles[0]];
                 }
                 else
                 {
-                    licenseDefinition = new LicenseDefinition(array[0]);
+                    licenseDefinition = new LicenseDefinition(licFiles[0]);
                     // The cache is emptied only by SupportedFeatureService.LoadLicenseFiles; until
                     // then a license file changed on disk keeps its first parsed definition.
-                    BundleFactory.FullPathLicFiles2ValidityCache[array[0]] = licenseDefinition;
+                    BundleFactory.FullPathLicFiles2ValidityCache[licFiles[0]] = licenseDefinition;
                 }
                 return licenseDefinition;
             }
