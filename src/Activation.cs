@@ -53,12 +53,12 @@ namespace Ixdalin.Licensing.Server
         {
             byte[] bytes = null;
             // Only the activation file is read; the folder also holds the bundle info file.
-            String[] filesOrdered = 
+            String[] activationFiles = 
                 Directory.GetFiles(activationDir, LicFileLoader.actiFileName);
 
-            if (filesOrdered != null && filesOrdered.Length > 0 && filesOrdered[0] != null)
+            if (activationFiles != null && activationFiles.Length > 0 && activationFiles[0] != null)
             {
-                using (FileStream stream = new FileStream(filesOrdered[0], FileMode.Open, FileAccess.Read))
+                using (FileStream stream = new FileStream(activationFiles[0], FileMode.Open, FileAccess.Read))
                 {
                     stream.Position = 0;
                     bytes = new byte[stream.Length];

@@ -79,17 +79,17 @@ namespace Ixdalin.Licensing.Server
 
 		private void LoadLicFolder(string licFolder, LicenseFileMerger merger)
 		{
-			LicenseBundle ui_lb;
+			LicenseBundle bundle;
 			try{
 				// A folder whose bundle cannot be built is skipped silently so one bad folder does
 				// not stop the others.
-				ui_lb = BundleFactory.Create(licFolder, ApplicationTag);
+				bundle = BundleFactory.Create(licFolder, ApplicationTag);
 			} catch (Exception) {
 				//we don't need to handle each license error
 				return;
 			}
 
-			if(ui_lb == null || !ui_lb.AllDefinitionsValid())
+			if(bundle == null || !bundle.AllDefinitionsValid())
 				return;
 
 			try
@@ -97,13 +97,13 @@ namespace Ixdalin.Licensing.Server
 				if (ActivatedLicenses == null)
 					ActivatedLicenses = new Dictionary<String,Int64>();
 
-				merger.MemorizeActivationStates(licFolder, ui_lb.GetActivationInfos());
+				merger.MemorizeActivationStates(licFolder, bundle.GetActivationInfos());
 
 				// Only an active bundle passes its licensed domains to the merger, and only for a
 				// positive cardinality, so a zero count adds nothing.
-				if (ui_lb.IsActive ()) {
-					foreach (LicenseDefinition li in ui_lb.GetLicenseDefinitions()) {
-						long cnt = ui_lb.GetCardinality (li.GetLicenseTypeId ());
+				if (bundle.IsActive ()) {
+					foreach (LicenseDefinition li in bundle.GetLicenseDefinitions()) {
+						long cnt = bundle.GetCardinality (li.GetLicenseTypeId ());
 						if (cnt > 0)
 							merger.Execute (li.LicDom, cnt);
 						if (li.LicType != LicenseType.FEATURELICENSE)
@@ -115,21 +115,21 @@ namespace Ixdalin.Licensing.Server
 						// the rest of this Load because only XmlException is caught here.
 						if (ActivatedLicenses.ContainsKey (dom))
 							throw new InvalidOperationException (String.Format ("Feature license for domain '{0}' is activated in more than one file", dom));
-						ActivatedLicenses.Add (dom, ui_lb.ActivationValue);
+						ActivatedLicenses.Add (dom, bundle.ActivationValue);
 					}
 				}
 				else
 				{
-					foreach( LicenseDefinition li in ui_lb.GetLicenseDefinitions() )
+					foreach( LicenseDefinition li in bundle.GetLicenseDefinitions() )
 					{
 						// An inactive bundle still records its feature domains when its activation
 						// value is negative, and Add also throws on a duplicate domain.
-						if(ui_lb.ActivationValue < 0 && li.LicType == LicenseType.FEATURELICENSE)
+						if(bundle.ActivationValue < 0 && li.LicType == LicenseType.FEATURELICENSE)
 						{
 							//you can only activate Feature-License for a Domain in one file
 							int idx = li.PathName.LastIndexOf(Path.DirectorySeparatorChar);
 							String dom = li.PathName.Substring(idx+1);
-							ActivatedLicenses.Add(dom,ui_lb.ActivationValue);
+							ActivatedLicenses.Add(dom,bundle.ActivationValue);
 						}
 					}
 				}
