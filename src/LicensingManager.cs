@@ -1,7 +1,3 @@
-using System.Management;
-using System.Security.Cryptography;
-using Ixdalin.Licensing.LicenseBundleInfo;
-
 namespace Ixdalin.Licensing.Server
 {
     internal class LicensingManager
@@ -9,14 +5,12 @@ namespace Ixdalin.Licensing.Server
 
         internal static ILicensedFeatureChecker GetLicensedFeatureChecker()
         {
-            // The cast succeeds only if the shared instance implements ILicensedFeatureChecker;
-            // otherwise it throws InvalidCastException.
-            return (ILicensedFeatureChecker)SupportedFeatureService.Instance;
+            return SupportedFeatureService.Instance;
         }
 
         internal static IActivationManager GetActivationManager()
         {
-            return (IActivationManager)ActivationManager.Instance;
+            return ActivationManager.Instance;
         }
 
         public LicensingManager()
