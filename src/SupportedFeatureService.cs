@@ -106,8 +106,7 @@ namespace Ixdalin.Licensing.Server
                 // first so the next Load judges each file again.
                 // The loader's LicFilePath2ValidityCache hands out a copy, so the factory's own
                 // cache is read and cleared.
-                bool isNotEmpty = BundleFactory.FullPathLicFiles2ValidityCache.Count > 0;
-                if (isNotEmpty)
+                if (BundleFactory.FullPathLicFiles2ValidityCache.Count > 0)
                 {
                     BundleFactory.FullPathLicFiles2ValidityCache.Clear();
                     LicFileLoader.Instance.ActivatedLicenses.Clear();
@@ -206,12 +205,12 @@ namespace Ixdalin.Licensing.Server
                 licStat.licenseName = info.LicenseName;
                 licStat.location = info.LicensePath;
                 licStat.ID = info.LicenseId;
-                licStat.licStatus = getValue(info.ActiState, info.Expiry);
+                licStat.licStatus = GetLicStatus(info.ActiState, info.Expiry);
 				// DateLimit from DateConverter is reported as DateTime.MaxValue so callers see a
 				// licence without expiry as never ending; the filtered overloads below skip this
 				// step and pass DateLimit through.
-				licStat.expiryDate = Ixdalin.Licensing.Utility.DateConverter.Convert(info.Expiry);
-                if (licStat.expiryDate == Ixdalin.Licensing.Utility.DateConverter.DateLimit)
+				licStat.expiryDate = DateConverter.Convert(info.Expiry);
+                if (licStat.expiryDate == DateConverter.DateLimit)
                     licStat.expiryDate = DateTime.MaxValue;
                 licStats.Add(licStat);
             }
@@ -261,12 +260,12 @@ namespace Ixdalin.Licensing.Server
                 licStat.licenseName = info.LicenseName;
                 licStat.location = info.LicensePath;
                 licStat.ID = info.LicenseId;
-                licStat.licStatus = getValue(info.ActiState, info.Expiry);
-                licStat.expiryDate = Ixdalin.Licensing.Utility.DateConverter.Convert(info.Expiry);
+                licStat.licStatus = GetLicStatus(info.ActiState, info.Expiry);
+                licStat.expiryDate = DateConverter.Convert(info.Expiry);
 
                 licStats.Add(licStat);
             }
-            foo(localStatus);
+            EnumerateActivationInfos(localStatus);
             return licStats;
 
         }
@@ -317,18 +316,18 @@ namespace Ixdalin.Licensing.Server
                 licStat.licenseName = info.LicenseName;
                 licStat.location = info.LicensePath;
                 licStat.ID = info.LicenseId;
-                licStat.licStatus = getValue(info.ActiState, info.Expiry);
+                licStat.licStatus = GetLicStatus(info.ActiState, info.Expiry);
                 licStat.Count = info.Count;
                 licStats.Add(licStat);
             }
-            foo(localStatus);
+            EnumerateActivationInfos(localStatus);
             return licStats;
 
         }
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static long getValue(ActivationInfo.ActivationState state, long expiry)
+        private static long GetLicStatus(ActivationInfo.ActivationState state, long expiry)
         {
             if (state == ActivationInfo.ActivationState.KeyMatching)
             {
@@ -344,9 +343,9 @@ namespace Ixdalin.Licensing.Server
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void foo(object o)
+        private static void EnumerateActivationInfos(ArrayList statusList)
         {
-            IEnumerator infos = ((ArrayList)o).GetEnumerator();
+            IEnumerator infos = statusList.GetEnumerator();
             while (infos.MoveNext())
             {
                 ActivationInfo info = (ActivationInfo)infos.Current;
@@ -404,7 +403,7 @@ namespace Ixdalin.Licensing.Server
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void clearConstraints()
+        private void ClearSettings()
         {
             lock (this)
             {
@@ -536,7 +535,7 @@ namespace Ixdalin.Licensing.Server
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void ClearSettings()
             {
-                m_Outer.clearConstraints();
+                m_Outer.ClearSettings();
             }
         }
 	}
