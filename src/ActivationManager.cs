@@ -153,8 +153,8 @@ namespace Ixdalin.Licensing.Server
             bundleInfo.Store(licDir);
 
             // Write activation file
-            var activisPath = Path.Combine(licDir, LicFileLoader.actiFileName);
-            FileSystemHelper.WriteOutputFile(activisPath, activationKey);
+            var activationPath = Path.Combine(licDir, LicFileLoader.actiFileName);
+            FileSystemHelper.WriteOutputFile(activationPath, activationKey);
 
             // The repository is reloaded only after the bundle file and activation file are both
             // written, so the loader sees a complete bundle. The loader reads the bundle info
@@ -512,11 +512,11 @@ namespace Ixdalin.Licensing.Server
                     if (foundXmlEntryPoint == null)
                         return null;
 
-                    var xmlAttribute2 = foundXmlEntryPoint.Attributes["name"];
-                    var xmlAttribute = foundXmlEntryPoint.Attributes["guid"];
+                    var nameAttribute = foundXmlEntryPoint.Attributes["name"];
+                    var guidAttribute = foundXmlEntryPoint.Attributes["guid"];
 
-                    localLicenseStatus.ID = xmlAttribute.Value;
-                    localLicenseStatus.licenseName = xmlAttribute2.Value;
+                    localLicenseStatus.ID = guidAttribute.Value;
+                    localLicenseStatus.licenseName = nameAttribute.Value;
                     localLicenseStatus.licenseType = licenseType;
                 }
             }
