@@ -150,8 +150,8 @@ namespace Ixdalin.Licensing.Server
                 {
                     activatedValue = 0L;
                 }
-                long cardinality = GetCardinality((string)definition.GetLicenseTypeId());
-                yield return new ActivationInfo(definition.LicType, (string)definition.GetLicenseName(), state, activatedValue, Math.Abs(ActivationValue), (string)definition.GetLicenseTypeId(), (string)definition.PathName, cardinality);
+                long cardinality = GetCardinality(definition.GetLicenseTypeId());
+                yield return new ActivationInfo(definition.LicType, definition.GetLicenseName(), state, activatedValue, Math.Abs(ActivationValue), definition.GetLicenseTypeId(), definition.PathName, cardinality);
             }
         }
 
